@@ -72,8 +72,9 @@ namespace Autogen_WS.Tests
             return path;
         }
 
-        private bool Generate(DataInfos di, string xlsx, bool isCreateCSharp)
+        private bool Generate(string xlsx, bool isCreateCSharp)
         {
+            DataInfos di = new DataInfos();
             di.ErrorMsgbox = (msg) => messages.Add(msg);
             if (!di.LoadXlsxFile(xlsx))
                 return false;
@@ -90,7 +91,7 @@ namespace Autogen_WS.Tests
         [Fact]
         public void Writes_plcgroup_json_with_devices_and_resolved_variables()
         {
-            Assert.True(Generate(new DataInfos(), WriteWorkbook(), false));
+            Assert.True(Generate(WriteWorkbook(), false));
 
             JObject json = JObject.Parse(Generated("plcgroup.json"));
             Assert.Equal(new[] { "127.0.0.1:502", "127.0.0.1:503" }, json["Devices"].Select(d => (string)d["EP"]));
@@ -130,7 +131,7 @@ namespace Autogen_WS.Tests
                 "        #region 辅助代码生成", "        public int Old{ get; set; }", "        #region 内部", "        #endregion",
                 "        #endregion", "        public void After() { }", "    }", "}"));
 
-            Assert.True(Generate(new DataInfos(), xlsx, true));
+            Assert.True(Generate(xlsx, true));
 
             string pump = Generated("Pump.cs");
             Assert.Contains("namespace XXX.Common", pump);
@@ -159,7 +160,7 @@ namespace Autogen_WS.Tests
         [MemberData(nameof(Mistakes))]
         public void A_mistake_is_reported_once_and_nothing_is_written(string mistake, Action<ExcelWorkbook> change, string message)
         {
-            Assert.False(Generate(new DataInfos(), WriteWorkbook(change), true), mistake);
+            Assert.False(Generate(WriteWorkbook(change), true), mistake);
 
             Assert.Equal(new[] { message }, messages);
             Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(dir, "Generated")));
