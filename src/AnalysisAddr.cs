@@ -94,9 +94,17 @@ namespace Autogen_WS
             type = rule.VarType;
 
             string _addr = xpValue.Groups[groupIdxOfAddr].Value;
-            // FromBase must be 2, 8, 10 or 16, or Convert throws. Example: "17" in base 8 is 15,
-            // and with Addr1st 100 the result is 115.
-            int offset = Convert.ToInt32(_addr, rule.FromBase);
+            // FromBase must be 2, 8, 10 or 16, and the digits valid in it, or the address does not
+            // resolve. Example: "17" in base 8 is 15, and with Addr1st 100 the result is 115.
+            int offset;
+            try
+            {
+                offset = Convert.ToInt32(_addr, rule.FromBase);
+            }
+            catch
+            {
+                return false;
+            }
             addr = offset + rule.Addr1st;
 
             return true;

@@ -151,6 +151,7 @@ namespace Autogen_WS.Tests
         {
             yield return new object[] { "missing sheet", (Action<ExcelWorkbook>)(wb => wb.Worksheets.Delete("设备地址")), "加载地址失败" };
             yield return new object[] { "device not in 设备地址", (Action<ExcelWorkbook>)(wb => wb.Worksheets["机器"].Cells[2, 8].Value = "PLC9.D5"), "PLC9.D5 不能转换为modbus地址 描述:温度" };
+            yield return new object[] { "digit 8 in base 8", (Action<ExcelWorkbook>)(wb => wb.Worksheets["泵"].Cells[3, 8].Value = "PLC1.M18"), "PLC1.M18 不能转换为modbus地址 描述:报警" };
             yield return new object[] { "repeated property", (Action<ExcelWorkbook>)(wb => wb.Worksheets["泵"].Cells[3, 3].Value = "Speed"), "相同的属性名:Speed 对象:Obj[0] 描述:报警" };
             yield return new object[] { "no HMI寄存器 header", (Action<ExcelWorkbook>)(wb => wb.Worksheets["泵"].Cells["H1:I1"].Value = "地址"), "\"HMI寄存器\" 找不到" };
             yield return new object[] { "area 2", (Action<ExcelWorkbook>)(wb => wb.Worksheets["地址段映射"].Cells[3, 2].Value = "[2区]"), "加载转换器失败" };
