@@ -34,11 +34,10 @@ namespace Autogen_WS
                         ClassInfo info = new ClassInfo();
                         try
                         {
-                            // A blank cell in column 1, 2 or 4 has a null Value, so the read
-                            // throws and the list ends here. The empty checks below only see cells
-                            // holding empty text.
+                            // A blank cell in column 1 has a null Value, so the read throws and
+                            // the list ends here. A blank table or object cell fails the checks below.
                             info.className = classWorksheet.Cells[row, class_col].Value.ToString();
-                            info.tableName = classWorksheet.Cells[row, table_col].Value.ToString();
+                            info.tableName = classWorksheet.Cells[row, table_col].Value?.ToString();
                             var single = classWorksheet.Cells[row, singleton_col].Value?.ToString();
                             if (!String.IsNullOrEmpty(single))
                             {
@@ -49,7 +48,7 @@ namespace Autogen_WS
                                     info.isSingleton = true;
                                 }
                             }
-                            info.objectName = classWorksheet.Cells[row, obj_col].Value.ToString();
+                            info.objectName = classWorksheet.Cells[row, obj_col].Value?.ToString();
                         }
                         catch
                         {

@@ -149,6 +149,7 @@ namespace Autogen_WS.Tests
 
         public static IEnumerable<object[]> Mistakes()
         {
+            yield return new object[] { "blank object name", (Action<ExcelWorkbook>)(wb => wb.Worksheets["类表"].Cells[3, 4].Value = null), "加载类表失败" };
             yield return new object[] { "missing sheet", (Action<ExcelWorkbook>)(wb => wb.Worksheets.Delete("设备地址")), "加载地址失败" };
             yield return new object[] { "device not in 设备地址", (Action<ExcelWorkbook>)(wb => wb.Worksheets["机器"].Cells[2, 8].Value = "PLC9.D5"), "PLC9.D5 不能转换为modbus地址 描述:温度" };
             yield return new object[] { "digit 8 in base 8", (Action<ExcelWorkbook>)(wb => wb.Worksheets["泵"].Cells[3, 8].Value = "PLC1.M18"), "PLC1.M18 不能转换为modbus地址 描述:报警" };
