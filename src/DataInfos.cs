@@ -406,9 +406,9 @@ namespace Autogen_WS
             {
                 foreach (WS_ItemInfo info in infos)
                 {
-                    // Element objects are matched by the object-name prefix together with an index
-                    // in brackets.
-                    if (!info.objectName.StartsWith(classInfo.objectName))
+                    // Element objects are matched by the object name followed by an index in
+                    // brackets.
+                    if (!info.objectName.StartsWith(classInfo.objectName + "["))
                         continue;
 
                     if (!Regex.IsMatch(info.objectName, @"\[\d+\]"))

@@ -124,7 +124,12 @@ namespace Autogen_WS.Tests
         [Fact]
         public void Writes_a_skeleton_or_replaces_the_region_of_the_class_beside_the_workbook()
         {
-            string xlsx = WriteWorkbook();
+            // Valve's object Obj2 begins with Pump's object Obj; Valve's Flow must stay out of Pump.
+            string xlsx = WriteWorkbook(wb =>
+            {
+                wb.Worksheets.Add("阀", wb.Worksheets["泵"]).Cells[2, 3].Value = "Flow";
+                wb.Worksheets["类表"].Cells["A4"].LoadFromArrays(new[] { new object[] { "Valve", "阀", "N", "Obj2" } });
+            });
             string nl = Environment.NewLine;
             System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "Machine.cs"), String.Join(nl,
                 "namespace Demo", "{", "    public class Machine", "    {", "        public int Keep;",
@@ -138,6 +143,7 @@ namespace Autogen_WS.Tests
             Assert.Contains("public class Pump : INotifyPropertyChanged", pump);
             Assert.Contains("[Description(\"速度\")]" + nl + "        public float Speed{ get; set; }", pump);
             Assert.Contains("[IsError()]" + nl + "        public bool Alarm{ get; set; }", pump);
+            Assert.DoesNotContain("Flow", pump);
 
             string machine = Generated("Machine.cs");
             Assert.StartsWith("namespace Demo" + nl + "{" + nl + "    public class Machine" + nl + "    {" + nl + "        public int Keep;" + nl + "        #region 辅助代码生成", machine);
