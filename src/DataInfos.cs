@@ -162,6 +162,11 @@ namespace Autogen_WS
             {
                 using (var _XXXWorksheet = p.Workbook.Worksheets[classInfo.tableName])
                 {
+                    if (_XXXWorksheet == null)
+                    {
+                        ErrorMsgbox?.Invoke("找不到表:" + classInfo.tableName);
+                        return false;
+                    }
 
                     // For array classes, the element count is the number of row-1 header cells
                     // that contain HMI寄存器, from column 8 up to the first blank header.
