@@ -448,7 +448,7 @@ namespace Autogen_WS
                 sw.WriteLine(descBlanket + "/// <summary>");
                 sw.WriteLine(descBlanket + "/// " + info.propDescription);
                 sw.WriteLine(descBlanket + "/// </summary>");
-                sw.WriteLine(descBlanket+"[Description(\"" + info.propDescription + "\")]");
+                sw.WriteLine(descBlanket+"[Description(\"" + info.propDescription.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\")]");
                 if (info.isError)
                 {
                     sw.WriteLine(descBlanket+"[IsError()]");
