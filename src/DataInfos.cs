@@ -135,7 +135,7 @@ namespace Autogen_WS
 
             for(int i=0;i<classList.classInfos.Count;i++)
             {
-                if (!LoadItemInfo_XXX(xlsxfile, classList.classInfos[i]))
+                if (!LoadClassItemInfo(xlsxfile, classList.classInfos[i]))
                     return false;
             }
 
@@ -147,22 +147,21 @@ namespace Autogen_WS
         /// Rows start at 2 and end at the first row whose description cell (column 2) is empty.
         /// Columns read are 3 name, 4 type, 5 scale, 7 error flag, and 8 onward addresses.
         /// </summary>
-        private bool LoadItemInfo_XXX(string xlsxfile,ClassInfo classInfo)
+        private bool LoadClassItemInfo(string xlsxfile,ClassInfo classInfo)
         {
             int col_desc = 2;
             int col_propName = 3;
             int col_propType = 4;
             int col_scale = 5;
-            int col_addr = 6;
             int col_iserr = 7;
-            int row_error_info = 8;
+            int col_plcAddr = 8;
 
             int arrayCount = 0;
             using (ExcelPackage p = new ExcelPackage(new System.IO.FileInfo(xlsxfile)))
             {
-                using (var _XXXWorksheet = p.Workbook.Worksheets[classInfo.tableName])
+                using (var classWorksheet = p.Workbook.Worksheets[classInfo.tableName])
                 {
-                    if (_XXXWorksheet == null)
+                    if (classWorksheet == null)
                     {
                         ErrorMsgbox?.Invoke("找不到表:" + classInfo.tableName);
                         return false;
@@ -172,32 +171,32 @@ namespace Autogen_WS
                     // that contain HMI寄存器, from column 8 up to the first blank header.
                     if (!classInfo.isSingleton)
                     {
-                        int index = row_error_info;
-                        Regex reHmiRegsiter = new Regex(@"HMI寄存器");
+                        int index = col_plcAddr;
+                        Regex reHmiRegister = new Regex(@"HMI寄存器");
                         while (true)
                         {
-                            string errorHeader;
+                            string addrHeader;
 
                             try
                             {
-                                errorHeader = _XXXWorksheet.Cells[1, index].Value.ToString();
+                                addrHeader = classWorksheet.Cells[1, index].Value.ToString();
                             }
                             catch
                             {
                                 break;
                             }
 
-                            if (errorHeader == null)
+                            if (addrHeader == null)
                             {
                                 break;
                             }
 
-                            if (errorHeader == "")
+                            if (addrHeader == "")
                             {
                                 break;
                             }
 
-                            if (reHmiRegsiter.IsMatch(errorHeader))
+                            if (reHmiRegister.IsMatch(addrHeader))
                             {
                                 arrayCount++;
                             }
@@ -220,7 +219,7 @@ namespace Autogen_WS
                         WS_ItemInfo ii = new WS_ItemInfo();
                         try
                         {
-                            ii.propDescription = _XXXWorksheet.Cells[row, col_desc].Value.ToString();
+                            ii.propDescription = classWorksheet.Cells[row, col_desc].Value.ToString();
                         }
                         catch
                         {
@@ -231,7 +230,7 @@ namespace Autogen_WS
                         {
                             // A missing name or type stops the load. Scale and the error flag fall
                             // back to 1 and false.
-                            ii.propName = _XXXWorksheet.Cells[row, col_propName].Value.ToString();
+                            ii.propName = classWorksheet.Cells[row, col_propName].Value.ToString();
                         }
                         catch
                         {
@@ -241,7 +240,7 @@ namespace Autogen_WS
 
                         try
                         {
-                            ii.typeName = _XXXWorksheet.Cells[row, col_propType].Value.ToString();
+                            ii.typeName = classWorksheet.Cells[row, col_propType].Value.ToString();
                         }
                         catch
                         {
@@ -252,13 +251,13 @@ namespace Autogen_WS
                         // A blank or unparsable scale keeps the default of 1.
                         try
                         {
-                            var scale = _XXXWorksheet.Cells[row, col_scale].Value.ToString();
+                            var scale = classWorksheet.Cells[row, col_scale].Value.ToString();
                             if (!String.IsNullOrEmpty(scale))
                             {
-                                double _scale;
-                                if (Double.TryParse(scale, out _scale))
+                                double parsedScale;
+                                if (Double.TryParse(scale, out parsedScale))
                                 {
-                                    ii.scale = _scale;
+                                    ii.scale = parsedScale;
                                 }
                             }
                         }
@@ -271,7 +270,7 @@ namespace Autogen_WS
                         {
                             // Any text containing a capital Y marks the property as an error flag,
                             // which adds [IsError()] to the generated property.
-                            var is_error = _XXXWorksheet.Cells[row, col_iserr].Value.ToString();
+                            var is_error = classWorksheet.Cells[row, col_iserr].Value.ToString();
                             if (!String.IsNullOrEmpty(is_error))
                             {
                                 if (Regex.IsMatch(is_error, "Y"))
@@ -306,7 +305,7 @@ namespace Autogen_WS
 
                             try
                             {
-                                plc_addr = _XXXWorksheet.Cells[row, row_error_info].Value.ToString();
+                                plc_addr = classWorksheet.Cells[row, col_plcAddr].Value.ToString();
                             }
                             catch
                             {
@@ -349,7 +348,7 @@ namespace Autogen_WS
                                     // Element i takes its address from column 8 + i, so the
                                     // counted headers are expected to sit side by side from column
                                     // 8.
-                                    plc_addr = _XXXWorksheet.Cells[row, row_error_info + i].Value.ToString();
+                                    plc_addr = classWorksheet.Cells[row, col_plcAddr + i].Value.ToString();
                                 }
                                 catch
                                 {
@@ -434,7 +433,7 @@ namespace Autogen_WS
         /// Writes the generated region: one auto-property per entry, with its description as both
         /// the summary and the Description attribute.
         /// </summary>
-        private void Gen_CS_XXX(System.IO.StreamWriter sw, ClassInfo classInfo)
+        private void Gen_CS_Region(System.IO.StreamWriter sw, ClassInfo classInfo)
         {
             Dictionary<string, WS_ItemInfo> map = GetClassItemInfo(classInfo);
 
@@ -444,16 +443,16 @@ namespace Autogen_WS
             {
                 WS_ItemInfo info = item.Value;
 
-                var descBlanket = "        ";
-                sw.WriteLine(descBlanket + "/// <summary>");
-                sw.WriteLine(descBlanket + "/// " + info.propDescription);
-                sw.WriteLine(descBlanket + "/// </summary>");
-                sw.WriteLine(descBlanket+"[Description(\"" + info.propDescription.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\")]");
+                var indent = "        ";
+                sw.WriteLine(indent + "/// <summary>");
+                sw.WriteLine(indent + "/// " + info.propDescription);
+                sw.WriteLine(indent + "/// </summary>");
+                sw.WriteLine(indent+"[Description(\"" + info.propDescription.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\")]");
                 if (info.isError)
                 {
-                    sw.WriteLine(descBlanket+"[IsError()]");
+                    sw.WriteLine(indent+"[IsError()]");
                 }
-                sw.WriteLine(descBlanket + "public " + info.GetPropertyType() + " " + info.propName + "{ get; set; }");
+                sw.WriteLine(indent + "public " + info.GetPropertyType() + " " + info.propName + "{ get; set; }");
 
                 sw.WriteLine();
             }
@@ -494,7 +493,7 @@ namespace Autogen_WS
                         case top:
                             {
                                 // Everything from the region marker to its matching #endregion is
-                                // dropped. Gen_CS_XXX writes the marker and #endregion again.
+                                // dropped. Gen_CS_Region writes the marker and #endregion again.
                                 if (line.Contains("#region 辅助代码生成"))
                                 {
                                     pos = in_region;
@@ -520,7 +519,7 @@ namespace Autogen_WS
                                     region_count--;
                                     if (region_count == 0)
                                     {
-                                        Gen_CS_XXX(sw, classInfo);
+                                        Gen_CS_Region(sw, classInfo);
                                         pos = out_region;
                                     }
                                 }
@@ -551,7 +550,7 @@ namespace Autogen_WS
                 sw.WriteLine("        {");
                 sw.WriteLine();
                 sw.WriteLine("        }");
-                Gen_CS_XXX(sw, classInfo);
+                Gen_CS_Region(sw, classInfo);
                 sw.WriteLine("        public event PropertyChangedEventHandler PropertyChanged;");
                 sw.WriteLine("    }");
                 sw.WriteLine("}");
@@ -581,8 +580,7 @@ namespace Autogen_WS
             PLCGroup plcgroup = new PLCGroup();
             for (int i = 0; i < deviceAddrs.deviceAddrInfos.Count(); i++)
             {
-                string ep = deviceAddrs.deviceAddrInfos[i].ep;
-                plcgroup.Devices.Add(new PLCGroup.PLCDevice {EP=ep});
+                plcgroup.Devices.Add(new PLCGroup.PLCDevice {EP=deviceAddrs.deviceAddrInfos[i].ep});
             }
 
             foreach (WS_ItemInfo info in infos)
@@ -605,8 +603,7 @@ namespace Autogen_WS
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(jsonFile));
             // Newtonsoft serializes public fields by name, so the PLCGroup field names become the
             // JSON keys.
-            String json_str = Newtonsoft.Json.JsonConvert.SerializeObject(plcgroup,Formatting.Indented);
-            System.IO.File.WriteAllText(jsonFile,json_str);
+            System.IO.File.WriteAllText(jsonFile,Newtonsoft.Json.JsonConvert.SerializeObject(plcgroup,Formatting.Indented));
 
             return true;
         }
