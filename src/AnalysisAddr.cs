@@ -85,7 +85,7 @@ namespace Autogen_WS
                 return false;
 
             plc_vt = xpValue.Groups[groupIdxOfRegType].Value;
-            var mapRules = from _cell in devMapperRuleTable.Tables where _cell.PLCVarType == plc_vt select _cell;
+            var mapRules = from _cell in devMapperRuleTable.Rules where _cell.PLCVarType == plc_vt select _cell;
             if (mapRules.Count() == 0)
                 return false;
 
