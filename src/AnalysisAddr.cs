@@ -40,14 +40,11 @@ namespace Autogen_WS
                     {
                         regexPattern = wsAnalysis.Cells[index, plc_address_col].Value.ToString();
 
-                        var _groupIdxOfDeviceName = wsAnalysis.Cells[index, plc_addr_group_dev_col].Value.ToString();
-                        groupIdxOfDeviceName = int.Parse(_groupIdxOfDeviceName);
+                        groupIdxOfDeviceName = int.Parse(wsAnalysis.Cells[index, plc_addr_group_dev_col].Value.ToString());
 
-                        var _groupIdxOfRegType = wsAnalysis.Cells[index, plc_addr_group_type_col].Value.ToString();
-                        groupIdxOfRegType = int.Parse(_groupIdxOfRegType);
+                        groupIdxOfRegType = int.Parse(wsAnalysis.Cells[index, plc_addr_group_type_col].Value.ToString());
 
-                        var _groupIdxOfAddr = wsAnalysis.Cells[index, plc_addr_group_addr_col].Value.ToString();
-                        groupIdxOfAddr = int.Parse(_groupIdxOfAddr);
+                        groupIdxOfAddr = int.Parse(wsAnalysis.Cells[index, plc_addr_group_addr_col].Value.ToString());
                     }
                     catch
                     {
@@ -72,20 +69,20 @@ namespace Autogen_WS
             addr = 0;
             plc_index = -1;
 
-            Regex reOriginInfo = new Regex(regexPattern??"");
-            Match xpValue = reOriginInfo.Match(plc_addr);
-            if (!xpValue.Success)
+            Regex reAddr = new Regex(regexPattern??"");
+            Match mAddr = reAddr.Match(plc_addr);
+            if (!mAddr.Success)
                 return false;
 
 
-            plc_name = xpValue.Groups[groupIdxOfDeviceName].Value;
+            plc_name = mAddr.Groups[groupIdxOfDeviceName].Value;
 
             plc_index = deviceAddrs.deviceAddrInfos.FindIndex(info => info.deviceName == plc_name);
             if (plc_index == -1)
                 return false;
 
-            plc_vt = xpValue.Groups[groupIdxOfRegType].Value;
-            var mapRules = from _cell in devMapperRuleTable.Rules where _cell.PLCVarType == plc_vt select _cell;
+            plc_vt = mAddr.Groups[groupIdxOfRegType].Value;
+            var mapRules = from mapRule in devMapperRuleTable.Rules where mapRule.PLCVarType == plc_vt select mapRule;
             if (mapRules.Count() == 0)
                 return false;
 
@@ -93,13 +90,13 @@ namespace Autogen_WS
             var rule = mapRules.First();
             type = rule.VarType;
 
-            string _addr = xpValue.Groups[groupIdxOfAddr].Value;
+            string offsetText = mAddr.Groups[groupIdxOfAddr].Value;
             // FromBase must be 2, 8, 10 or 16, and the digits valid in it, or the address does not
             // resolve. Example: "17" in base 8 is 15, and with Addr1st 100 the result is 115.
             int offset;
             try
             {
-                offset = Convert.ToInt32(_addr, rule.FromBase);
+                offset = Convert.ToInt32(offsetText, rule.FromBase);
             }
             catch
             {
