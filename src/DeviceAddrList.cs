@@ -16,7 +16,7 @@ namespace Autogen_WS
         {
             deviceAddrInfos.Clear();
 
-            var devic_name_col = 1;
+            var device_name_col = 1;
             var device_ep_col = 2;
 
             using (ExcelPackage p = new ExcelPackage(new System.IO.FileInfo(xlsxfile)))
@@ -33,7 +33,7 @@ namespace Autogen_WS
                         try
                         {
                             // A null cell in either column ends the list here rather than failing.
-                            info.deviceName = devWorksheet.Cells[row, devic_name_col].Value.ToString();
+                            info.deviceName = devWorksheet.Cells[row, device_name_col].Value.ToString();
                             info.ep = devWorksheet.Cells[row, device_ep_col].Value.ToString();
                         }
                         catch
