@@ -14,7 +14,7 @@ namespace Autogen_WS
     {
         DataInfos di;
 
-        private string _xlxsPath;
+        private string _xlsxPath;
         private string _csharpPath;
         private bool _isCreateCSharp;
 
@@ -22,14 +22,14 @@ namespace Autogen_WS
         {
             set
             {
-                if (String.Equals(_xlxsPath, value, StringComparison.Ordinal))
+                if (String.Equals(_xlsxPath, value, StringComparison.Ordinal))
                     return;
-                _xlxsPath = value;
+                _xlsxPath = value;
                 NotifyPropertyChanged("XlsxPath");
             }
             get
             {
-                return _xlxsPath;
+                return _xlsxPath;
             }
         }
 
