@@ -575,7 +575,7 @@ namespace Autogen_WS
         /// Devices are written in workbook order because each variable's DeviceIndex is a position
         /// in that list. There is one variable per property per object.
         /// </summary>
-        public bool Gen_WS_XML()
+        public bool Gen_WS_Json()
         {
             PLCGroup plcgroup = new PLCGroup();
             for (int i = 0; i < deviceAddrs.deviceAddrInfos.Count(); i++)

@@ -115,7 +115,7 @@ namespace Autogen_WS
                         return false;
                 }
 
-                return di.Gen_WS_XML();
+                return di.Gen_WS_Json();
             });
 
             // On false, the failing step has already shown its own message through ErrorMsgbox.

@@ -80,7 +80,7 @@ namespace Autogen_WS.Tests
                 return false;
             if (isCreateCSharp && !di.Gen_CS())
                 return false;
-            return di.Gen_WS_XML();
+            return di.Gen_WS_Json();
         }
 
         private string Generated(string name)
